@@ -17,32 +17,25 @@ namespace DeepSnapPrinter.Tests
         static readonly string Exe = Path.Combine(AppContext.BaseDirectory, "DeepSnapPrinter.exe");
         readonly string dir = Directory.CreateTempSubdirectory("deepsnap-").FullName;
 
-        static Process Start(string profileDir, params string[] args)
+        static Process Start(string? profileDir, params string[] command)
         {
-            var info = new ProcessStartInfo("mono") { RedirectStandardOutput = true };
-            info.ArgumentList.Add(Exe);
-            foreach (string arg in args) info.ArgumentList.Add(arg);
-            info.Environment["AIDEEPSNAP_PRINTER_PROFILE_DIR"] = profileDir;
+            var info = new ProcessStartInfo(command[0]) { RedirectStandardOutput = true };
+            foreach (string arg in command[1..]) info.ArgumentList.Add(arg);
+            if (profileDir != null) info.Environment["AIDEEPSNAP_PRINTER_PROFILE_DIR"] = profileDir;
             return Process.Start(info)!;
         }
 
-        (string Output, int Code) Run(params string[] args)
+        static (string Output, int Code) Exec(string? profileDir, params string[] command)
         {
-            using Process p = Start(dir, args);
+            using Process p = Start(profileDir, command);
             string output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
             return (output, p.ExitCode);
         }
 
-        static string Tool(params string[] command)
-        {
-            var info = new ProcessStartInfo(command[0]) { RedirectStandardOutput = true };
-            foreach (string arg in command[1..]) info.ArgumentList.Add(arg);
-            using Process p = Process.Start(info)!;
-            string output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return output.Trim();
-        }
+        (string Output, int Code) Run(params string[] args) => Exec(dir, ["mono", Exe, .. args]);
+
+        static string Tool(params string[] command) => Exec(null, command).Output.Trim();
 
         // A 24-bit BMP, its left half one colour and its right half another.
         string Image(int width, int height, int left, int right)
@@ -137,7 +130,7 @@ namespace DeepSnapPrinter.Tests
         public void ConfigCancelledInThePrintDialogCreatesTheProfileFolderAndSavesNothing()
         {
             string profiles = Path.Combine(dir, "profiles");
-            using Process p = Start(profiles, "config", "profile", Queue);
+            using Process p = Start(profiles, "mono", Exe, "config", "profile", Queue);
             string window = Tool("timeout", "60", "xdotool", "search", "--sync", "--name", "^Print$").Split('\n')[0];
             Tool("xdotool", "key", "--window", window, "Escape");
             Assert.Equal("CANCELADO\n", p.StandardOutput.ReadToEnd());
