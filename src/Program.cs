@@ -174,6 +174,7 @@ namespace DeepSnapPrinter
                     drawY += offYPx;
 
                     e.Graphics.DrawImage(img, drawX, drawY, drawW, drawH);
+                    img.Dispose();
                 };
                 try
                 {
