@@ -36,13 +36,13 @@ namespace DeepSnapPrinter
             // With fewer than three arguments the program exits with no output. An unknown action,
             // or print without an image path, also prints nothing.
             if (args.Length < 3) return;
-            string action = args[0], pName = args[1], pPrinter = args[2];
-            string profilePath = Path.Combine(ResolverPastaPerfis(), pName + ".dat");
+            string action = args[0], profileName = args[1], printerName = args[2];
+            string profilePath = Path.Combine(ResolverPastaPerfis(), profileName + ".dat");
 
             if (action == "config")
             {
                 PrintDialog pd = new PrintDialog();
-                pd.PrinterSettings = new PrinterSettings() { PrinterName = pPrinter };
+                pd.PrinterSettings = new PrinterSettings() { PrinterName = printerName };
                 // When the profile is missing, the dialog opens with the printer's own defaults.
                 if (File.Exists(profilePath))
                 {
@@ -117,7 +117,7 @@ namespace DeepSnapPrinter
                 if (offYmm > 20f) offYmm = 20f;
 
                 PrintDocument pd = new PrintDocument();
-                pd.PrinterSettings.PrinterName = pPrinter;
+                pd.PrinterSettings.PrinterName = printerName;
 
                 // Without a profile, the job prints with the named printer's default settings.
                 if (File.Exists(profilePath))
